@@ -24,3 +24,24 @@ public sealed record MdList(bool Ordered, IReadOnlyList<MdListItem> Items) : MdB
 /// </summary>
 public sealed record MdListItem(IReadOnlyList<MdBlock> Content);
 public sealed record MdTableCell(IReadOnlyList<MdInline> Content);
+
+/// <summary>
+/// Pipe table. Rows may hold fewer or more cells than the header; Alignments gives the column count.
+/// </summary>
+public sealed record MdTable(
+    IReadOnlyList<MdTableCell> Header,
+    IReadOnlyList<IReadOnlyList<MdTableCell>> Rows,
+    IReadOnlyList<ColumnAlignment> Alignments) : MdBlock;
+
+public enum ColumnAlignment { Left, Center, Right }
+
+/// <summary>
+/// Inline model: plain text and code carry text, the other spans carry nested inlines.
+/// </summary>
+public abstract record MdInline;
+public sealed record MdText(string Text) : MdInline;
+public sealed record MdStrong(IReadOnlyList<MdInline> Content) : MdInline;
+public sealed record MdEmphasis(IReadOnlyList<MdInline> Content) : MdInline;
+public sealed record MdStrikethrough(IReadOnlyList<MdInline> Content) : MdInline;
+public sealed record MdCode(string Text) : MdInline;
+public sealed record MdLink(string Url, IReadOnlyList<MdInline> Content) : MdInline;
