@@ -38,6 +38,14 @@ public sealed class RegistryKey : IDisposable
 		return new RegistryKey(SubKeyFolder(subkey));
 	}
 
+	public void DeleteSubKeyTree(string subkey, bool throwOnMissingSubKey)
+	{
+		if (Directory.Exists(SubKeyFolder(subkey)))
+			Directory.Delete(SubKeyFolder(subkey), true);
+		else if (throwOnMissingSubKey)
+			throw new ArgumentException("Subkey does not exist: " + subkey, nameof(subkey));
+	}
+
 	/// <summary>A DWord value comes back as an int, a string value as a string.</summary>
 	public object? GetValue(string? name)
 	{

@@ -16,6 +16,7 @@ public sealed class ManagerEnvironment
 		@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\RenveTec";
 	private const string ProductionManagerFeed =
 		"https://www.cydenex.example/RenveTec/download/manager.json";
+	private const string TestRegistryPath = @"SOFTWARE\RenveTec\ManagerTest";
 
 	public static ManagerEnvironment Production { get; } = new(
 		ProductionFeedRoot,
@@ -160,6 +161,25 @@ public sealed class ManagerEnvironment
 			Path.Combine(
 				Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
 				"RenveTec"));
+	}
+
+	/// <summary>
+	/// Test mode over an isolated workspace: the feed, the install folder and the channel file
+	/// live inside it, and the install key is a current-user key of its own.
+	/// </summary>
+	internal static ManagerEnvironment CreateTestMode(string workspacePath)
+	{
+		var full = Path.GetFullPath(workspacePath);
+		var installPath = Path.Combine(full, "install");
+		return new ManagerEnvironment(
+			Path.Combine(full, "feed"),
+			Registry.CurrentUser,
+			TestRegistryPath,
+			Path.Combine(full, "channel.txt"),
+			installPath,
+			full,
+			null,
+			new ManagerTestController(full, installPath, Registry.CurrentUser, TestRegistryPath));
 	}
 
 	internal static ManagerEnvironment CreateLocalBuildForTest(
