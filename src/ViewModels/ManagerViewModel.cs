@@ -1161,6 +1161,28 @@ public partial class ManagerViewModel : ObservableObject
         catch { /* silenzioso */ }
     }
 
+    /// <summary>
+    /// Runs for --uninstall: removes the folder named by InstallLocation, the shortcuts that
+    /// CreaCollegamenti makes and the install key. With no install key nothing is removed.
+    /// </summary>
+    internal static void RimuoviInstallazione(ManagerEnvironment environment)
+    {
+        string? installPath;
+        using (var key = environment.OpenInstallKey())
+        {
+            if (key is null) return;
+            installPath = key.GetValue("InstallLocation") as string;
+        }
+
+        if (Directory.Exists(installPath)) Directory.Delete(installPath, true);
+        var desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+        var programs = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
+        File.Delete(Path.Combine(desktop, "RenveTec.lnk"));
+        File.Delete(Path.Combine(programs, "RenveTec.lnk"));
+        File.Delete(Path.Combine(programs, "RenveTec Manager.lnk"));
+        environment.RegistryRoot.DeleteSubKeyTree(environment.RegistryPath, false);
+    }
+
     private static void Lnk(string lnkPath, string target, string workDir, string desc)
     {
         // Shortcuts are created through the WScript.Shell COM object. CreaCollegamenti ignores any
