@@ -1174,7 +1174,7 @@ public partial class ManagerViewModel : ObservableObject
             installPath = key.GetValue("InstallLocation") as string;
         }
 
-        if (Directory.Exists(installPath)) Directory.Delete(installPath, true);
+        try { if (Directory.Exists(installPath)) Directory.Delete(installPath, true); } catch { }
         var desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
         var programs = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
         File.Delete(Path.Combine(desktop, "RenveTec.lnk"));
