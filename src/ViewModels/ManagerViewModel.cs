@@ -301,9 +301,14 @@ public partial class ManagerViewModel : ObservableObject
 
     /// <summary>
     /// Every change of channel is saved, including the one made by CaricaCanale during InitAsync,
-    /// which rewrites the same value.
+    /// which rewrites the same value. The release cached for the previous channel is dropped, so
+    /// Aggiorna reads the feed of the channel now selected.
     /// </summary>
-    partial void OnCanaleSelezionatoChanged(CanaleBuild value) => SalvaCanale(value);
+    partial void OnCanaleSelezionatoChanged(CanaleBuild value)
+    {
+        _versionInfoDisponibile = null;
+        SalvaCanale(value);
+    }
 
     /// <summary>
     /// Ritorna true se il canale selezionato è diverso da quello installato o offre una versione più nuova:
@@ -445,8 +450,9 @@ public partial class ManagerViewModel : ObservableObject
         TestoErrore = ""; TestoInfo = "";
         try
         {
-            // The cached info is reused when present. The feed is fetched only if nothing has been
-            // cached yet, and a null result becomes an error.
+            // The cached info of the selected channel is reused when present. The feed is fetched
+            // only if nothing has been cached since the channel was chosen, and a null result
+            // becomes an error.
             var info = _versionInfoDisponibile ?? await FetchVersionInfo(VersionUrlCorrente)
                        ?? throw new Exception("Server non raggiungibile.");
 
@@ -715,8 +721,11 @@ public partial class ManagerViewModel : ObservableObject
 
         // When the manager runs from a location other than the install folder, the install folder
         // copy is updated as well, so the shortcut and UninstallString point to the new version. A
-        // failure here is ignored.
-        var canonico = Path.Combine(PercorsoInstallazione, "RenveTec-Manager.exe");
+        // failure here is ignored. The folder comes from the install key, since InitAsync offers
+        // this update before it reads the key.
+        using var key = _environment.OpenInstallKey();
+        var canonico = Path.Combine(key?.GetValue("InstallLocation") as string ?? PercorsoInstallazione,
+                                    "RenveTec-Manager.exe");
         if (!string.Equals(canonico, corrente, StringComparison.OrdinalIgnoreCase))
         {
             try { File.Copy(nuovo, canonico, true); } catch { }
@@ -724,7 +733,8 @@ public partial class ManagerViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Removes the ".old.exe" files left by ApplicaNuovoManager. This runs at the start of
+    /// Removes the ".old.exe" files left by ApplicaNuovoManager: the running executable's and the
+    /// install folder copy's, and no other file of those folders. This runs at the start of
     /// InitAsync, after the previous process has exited and its files are no longer locked. Both
     /// the process folder and the install folder are scanned, once each even when they are the same
     /// path.
@@ -734,6 +744,7 @@ public partial class ManagerViewModel : ObservableObject
         try
         {
             var corrente = Environment.ProcessPath ?? Process.GetCurrentProcess().MainModule!.FileName!;
+            string[] nomi = [Path.GetFileNameWithoutExtension(corrente), "RenveTec-Manager"];
             IEnumerable<string> percorsi =
             [
                 Path.GetDirectoryName(corrente)!,
@@ -744,9 +755,9 @@ public partial class ManagerViewModel : ObservableObject
                                         .Where(Directory.Exists)
                                         .Distinct(StringComparer.OrdinalIgnoreCase))
             {
-                foreach (var file in Directory.GetFiles(dir, "*" + SuffissoSostituito))
+                foreach (var nome in nomi)
                 {
-                    try { File.Delete(file); } catch { }
+                    try { File.Delete(Path.Combine(dir, nome + SuffissoSostituito)); } catch { }
                 }
             }
         }

@@ -95,6 +95,21 @@ public class TestModeTests
     }
 
     [Fact]
+    public async Task Update_after_a_channel_change_reads_the_new_channel_feed()
+    {
+        using var workspace = new TestModeWorkspace();
+        var viewModel = await CaricaScenario(workspace, 1);
+        viewModel.IsBeta = true;
+
+        // No beta feed is published: the stable release found at start must not be installed as beta.
+        await viewModel.AggiornaCommand.ExecuteAsync(null);
+
+        Assert.Equal("Server non raggiungibile.", viewModel.TestoErrore);
+        Assert.Equal("1.0.0", ValoreChiave(workspace, "VersionNumeric"));
+        Assert.Equal("stable", ValoreChiave(workspace, "InstalledChannel"));
+    }
+
+    [Fact]
     public async Task Changed_licence_is_accepted_again_before_the_update()
     {
         using var workspace = new TestModeWorkspace();
