@@ -296,6 +296,9 @@ namespace RenveTec.Manager.Markdown
             int run = CountRun(t, 0, fence);
             if (run < 3) return false;
             string info = t.Substring(run).Trim();
+            // A backtick fence's info string holds no backtick, so "```x``` y" is an inline code
+            // span in a paragraph, not a fence.
+            if (fence == '`' && info.Contains('`')) return false;
             // An empty info string gives a null language, never an empty one.
             lang = info.Length == 0 ? null : info;
             return true;
@@ -315,9 +318,10 @@ namespace RenveTec.Manager.Markdown
             string t = line.TrimStart();
             int n = 0; while (n < t.Length && t[n] == '#') n++;
             // The marker must be followed by a space, so "#tag" and a bare "###" are not headings;
-            // more than six hashes are plain text.
+            // more than six hashes are plain text. A closing run of hashes goes only after a space,
+            // so "C#" keeps its hash.
             if (n >= 1 && n <= 6 && n < t.Length && t[n] == ' ')
-            { level = n; text = t.Substring(n + 1).Trim().TrimEnd('#').Trim(); return true; }
+            { level = n; text = Regex.Replace(t.Substring(n + 1).Trim(), @"(^|\s)#+$", "").Trim(); return true; }
             return false;
         }
 
@@ -427,9 +431,9 @@ namespace RenveTec.Manager.Markdown
             {
                 if (s[i] == c)
                 {
-                    // A doubled marker is skipped one character at a time, so for "**" the second
-                    // star is then examined with the following character.
-                    if (i + 1 < s.Length && s[i + 1] == c) { /* part of ** run — skip */ }
+                    // A doubled marker is skipped as a whole run, so the second star of a "**"
+                    // opener inside the span never closes it.
+                    if (i + 1 < s.Length && s[i + 1] == c) { i += CountRun(s, i, c); continue; }
                     else
                     {
                         // An underscore followed by a letter or digit is word-embedded and cannot

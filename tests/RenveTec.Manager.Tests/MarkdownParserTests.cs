@@ -74,6 +74,7 @@ public class MarkdownParserTests
     public void Code_spans_emphasis_and_snake_case()
     {
         Assert.Equal("a <code>x`y</code> b", Inlines("a `` x`y `` b"));
+        Assert.Equal("<code>x</code> y segue", Inlines("```x``` y\nsegue"));
         Assert.Equal("<b>forte <i>corsivo</i></b>", Inlines("**forte _corsivo_**"));
         Assert.Equal("nome_di_variabile e a * b", Inlines("nome_di_variabile e a * b"));
         Assert.Equal("*<i>a</i>", Inlines("**a*"));
